@@ -1,0 +1,3 @@
+namespace MideVioronics.TinyCLR.Drivers.Silead.GSL1680 {
+    public delegate void TouchEventHandler(GSL1680Controller sender, TouchEventArgs e);
+}
