@@ -1,5 +1,3 @@
-using MideVioronics.TinyCLR.Devices.Gpio;
-using MideVioronics.TinyCLR.Devices.I2c;
 using System;
 
 namespace MideVioronics.TinyCLR.Drivers.Silead.GSL1680 {
@@ -10,5 +8,7 @@ namespace MideVioronics.TinyCLR.Drivers.Silead.GSL1680 {
             Degrees180,
             Degrees270
         };
+
+        public void Dispose() => GC.SuppressFinalize(this);
     }
 }
