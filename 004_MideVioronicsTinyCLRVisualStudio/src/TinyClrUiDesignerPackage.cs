@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel.Design;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -66,6 +67,13 @@ namespace MideVioronics.TinyCLR.VisualStudio.UI.Designer
             {
             }
 
+            // View > Other Windows > TinyCLR UI Designer (the .vsct's Show Preview command).
+            if (await GetServiceAsync(typeof(IMenuCommandService)) is OleMenuCommandService commands)
+            {
+                var showPreview = new CommandID(TinyClrUiDesignerCommands.CommandSetGuid, TinyClrUiDesignerCommands.ShowPreviewCommandId);
+                commands.AddCommand(new MenuCommand(OnShowPreview, showPreview));
+            }
+
             var dteObj = await GetServiceAsync(typeof(DTE));
             _dte = dteObj as DTE;
             if (_dte is not null)
@@ -73,6 +81,17 @@ namespace MideVioronics.TinyCLR.VisualStudio.UI.Designer
                 _windowEvents = _dte.Events.WindowEvents;
                 _windowEvents.WindowActivated += OnWindowActivated;
                 QueueAutoOpenCheck();
+            }
+        }
+
+        // Show Preview: creates the tool window on first use and brings it to the front.
+        private void OnShowPreview(object sender, EventArgs e)
+        {
+            Microsoft.VisualStudio.Shell.ThreadHelper.ThrowIfNotOnUIThread(nameof(OnShowPreview));
+            var tw = FindToolWindow(typeof(TcuiPreviewToolWindow), id: 0, create: true);
+            if (tw?.Frame is IVsWindowFrame f)
+            {
+                Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(f.Show());
             }
         }
 

@@ -84,8 +84,8 @@ namespace MideVioronics.TinyCLR.VisualStudio.UI.Designer.Preview
             };
             addBtn.Click += (s, e) =>
             {
-                // New row carries one cell per existing Header, or one empty cell.
-                int cols = node.Elements().Count(c => c.Name.LocalName == "Header");
+                // New row carries one cell per existing Column, or one empty cell.
+                int cols = node.Elements().Count(c => c.Name.LocalName == "Column");
                 string cells = cols > 1 ? new string(';', cols - 1) : string.Empty;
                 node.Add(new XElement("Row", new XAttribute("Cells", cells)));
                 PersistActiveTcui();
