@@ -167,7 +167,7 @@ namespace MideVioronics.TinyCLR.VisualStudio.UI.Designer.Preview
             {
                 case "Grid":
                 {
-                    var grid = new Grid { Background = BrushOf(TcuiModel.Attr(el, "Background")) };
+                    var grid = new Grid { Background = BrushOf(TcuiModel.Attr(el, "Background")) ?? Brushes.Transparent };
                     foreach (XElement row in TcuiModel.PropertyElement(el, "Grid.RowDefinitions")?.Elements() ?? Enumerable.Empty<XElement>())
                     {
                         grid.RowDefinitions.Add(new RowDefinition { Height = Length(TcuiModel.Attr(row, "Height")) });
@@ -265,7 +265,12 @@ namespace MideVioronics.TinyCLR.VisualStudio.UI.Designer.Preview
                     };
                 }
                 case "Image":
-                    return new Image { Source = _images(TcuiModel.Attr(el, "Source")), Stretch = TcuiModel.Attr(el, "Stretch") == "Fill" ? Stretch.Fill : Stretch.None };
+                    // On a transparent ground, so an image whose resource is missing can still be clicked.
+                    return new Border
+                    {
+                        Background = Brushes.Transparent,
+                        Child = new Image { Source = _images(TcuiModel.Attr(el, "Source")), Stretch = TcuiModel.Attr(el, "Stretch") == "Fill" ? Stretch.Fill : Stretch.None }
+                    };
                 case "CheckBox":
                     return new Border
                     {
