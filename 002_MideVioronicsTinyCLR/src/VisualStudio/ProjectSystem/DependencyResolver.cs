@@ -233,14 +233,21 @@ namespace MideVioronics.TinyCLR.VisualStudio.ProjectSystem
                 return this.loaded.ContainsKey(path) ? this.loaded[path] : (this.loaded[path] = Assembly.ReflectionOnlyLoadFrom(path));
             }
 
+            // A runtime may hand back its own corlib for a device's mscorlib file (Mono does): that one's
+            // references and resources are not the file's, so none are taken from it.
+            private bool IsFile(string path)
+            {
+                return this.Get(path).FullName == AssemblyName.GetAssemblyName(path).FullName;
+            }
+
             public AssemblyName[] GetReferences(string path)
             {
-                return this.Get(path).GetReferencedAssemblies();
+                return this.IsFile(path) ? this.Get(path).GetReferencedAssemblies() : new AssemblyName[0];
             }
 
             public IDictionary<string, byte[]> GetResouces(string path)
             {
-                return this.Get(path).GetManifestResources();
+                return this.IsFile(path) ? this.Get(path).GetManifestResources() : new Dictionary<string, byte[]>();
             }
         }
     }
