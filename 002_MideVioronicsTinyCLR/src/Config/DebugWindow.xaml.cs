@@ -8,9 +8,10 @@ using System.Windows;
 using System.Windows.Controls;
 using MideVioronics.TinyCLR.Debugger.Management;
 using Microsoft.Win32;
-using Bootloader = MideVioronics.Bootloader.Interface;
 
 namespace MideVioronics.TinyCLR.Config {
+    using Bootloader = MideVioronics.Bootloader.Interface;
+
     /// <summary>
     /// Interaction logic for DebugWindow.xaml
     /// </summary>
@@ -43,7 +44,7 @@ namespace MideVioronics.TinyCLR.Config {
 
         private void UpdatePortList() {
             this.ports = this.tool.EnumPorts(
-                    TransportType.USB, TransportType.SERIAL);
+                    TransportType.USB, TransportType.Serial);
 
             if (this.connection != null) {
                 return;
@@ -145,7 +146,7 @@ namespace MideVioronics.TinyCLR.Config {
         private async void PingButtonClick(object sender, RoutedEventArgs e) {
             this.StatusLabel.Content = "Pinging.";
             bool success = await Task.Run(() => this.connection.Ping()
-                    == PingConnectionType.TinyCLR);
+                    == PingConnectionType.TinyClrDebugEngine);
             this.StatusLabel.Content = success ? "Pinged." : "Failed.";
         }
 
@@ -301,7 +302,7 @@ namespace MideVioronics.TinyCLR.Config {
 
             List<string> initialPorts = Bootloader.SerialInterface
                     .FindAvailableDevices();
-            bool isSerial = this.port.Transport == TransportType.SERIAL;
+            bool isSerial = this.port.Transport == TransportType.Serial;
             string debugSerial = this.port.Name;
 
             await this.connection.RebootToBootloaderAsync();
@@ -349,11 +350,11 @@ namespace MideVioronics.TinyCLR.Config {
                 case Bootloader.SerialInterface.UploadResult.Success:
                     this.StatusLabel.Content = "Upload complete.";
                     break;
-                case Bootloader.SerialInterface.UploadResult.Fail:
+                case Bootloader.SerialInterface.UploadResult.TransferError:
                     this.StatusLabel.Content =
                             "There was an error during the upload.";
                     break;
-                case Bootloader.SerialInterface.UploadResult.VerificationFail:
+                case Bootloader.SerialInterface.UploadResult.CrcError:
                     this.StatusLabel.Content =
                             "The uploaded file is corrupt.";
                     break;

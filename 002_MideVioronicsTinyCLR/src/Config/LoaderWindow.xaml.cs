@@ -147,18 +147,18 @@ namespace MideVioronics.TinyCLR.Config
 
             connection.OnUploadProgress += progress;
 
-            // Names ending in "ghi" upload as GHI; any other, including .glb, as GBL.
-            switch (await Task.Run(() => connection.Upload(File.ReadAllBytes(dlg.FileName), dlg.FileName.EndsWith("ghi", StringComparison.InvariantCultureIgnoreCase) ? UploadFormat.GHI : UploadFormat.GBL)))
+            // Names ending in "ghi" upload as GbiImage; any other, including .glb, as BinaryImage.
+            switch (await Task.Run(() => connection.Upload(File.ReadAllBytes(dlg.FileName), dlg.FileName.EndsWith("ghi", StringComparison.InvariantCultureIgnoreCase) ? UploadFormat.GbiImage : UploadFormat.BinaryImage)))
             {
                 case SerialInterface.UploadResult.Success:
                     StatusLabel.Content = "Upload complete.";
                     break;
 
-                case SerialInterface.UploadResult.Error:
+                case SerialInterface.UploadResult.TransferError:
                     StatusLabel.Content = "There was an error during the upload.";
                     break;
 
-                case SerialInterface.UploadResult.FileCorrupt:
+                case SerialInterface.UploadResult.CrcError:
                     StatusLabel.Content = "The uploaded file is corrupt.";
                     break;
 

@@ -1,6 +1,5 @@
 using MideVioronics.Bootloader.Interface;
-using MideVioronics.TinyCLR.Debugger.Engine;
-using MideVioronics.TinyCLR.Debugger.Management.MFDevice;
+using static MideVioronics.TinyCLR.Config.ConfigHelpers;
 using MideVioronics.TinyCLR.Debugger.WireProtocol.Commands;
 using Microsoft.Win32;
 using System;
