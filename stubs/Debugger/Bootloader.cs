@@ -64,9 +64,7 @@ namespace MideVioronics.Bootloader.Interface
 
         public Xtea(uint[] key)
         {
-            if (key == null || key.Length != 4)
-                throw new ArgumentException("The key is four 32-bit words.", nameof(key));
-            this.key = (uint[])key.Clone();
+            this.key = key;
         }
 
         public void Encrypt(byte[] data, int offset, int count)

@@ -40,13 +40,15 @@ namespace MideVioronics.TinyCLR.Debugger
     {
         readonly PortDefinition port;
         byte[] collected;
-        bool started;
 
         public Engine(PortDefinition port)
         {
             this.port = port;
         }
 
+        /// <summary>
+        /// Set for a TCA port, which has no application behind it to stop.
+        /// </summary>
         public bool StopDebuggerOnConnect { get; set; }
 
         /// <summary>
@@ -76,57 +78,25 @@ namespace MideVioronics.TinyCLR.Debugger
         }
 
         /// <summary>
-        /// Opens the port: a TCA port starts a new collection; a board's port answers when the board runs its firmware.
-        /// When StopDebuggerOnConnect is set, a board's application is paused on connecting.
+        /// Opens a TCA port: a new collection starts.
         /// </summary>
         public bool Start()
         {
             collected = null;
-            if (port is BoardPortDefinition)
-            {
-                var board = Board();
-                started = board != null;
-                if (started && StopDebuggerOnConnect && board.Running)
-                {
-                    board.Running = false;
-                    board.Save();
-                }
-            }
-            else
-            {
-                started = true;
-            }
-            return started;
+            return true;
         }
 
         /// <summary>
         /// Sends the assemblies (named with the prefix 's' for secured, any other for ordinary) as one deployment
-        /// stream: a board writes it into its deployment regions, a TCA port keeps it.
+        /// stream, which a TCA port keeps.
         /// </summary>
         public bool Deployment_Execute(List<KeyValuePair<string, byte[]>> assemblies, bool rebootAfterDeploy, Action<string> progress)
         {
-            if (!started && !Start())
-                return false;
-
             var blobs = assemblies.Select(a => new SimulatedBoard.Blob { Secure = a.Key.StartsWith("s"), Data = a.Value }).ToList();
-            var stream = DeploymentStream.Build(blobs);
             foreach (var a in assemblies)
                 progress?.Invoke("Deploying " + a.Key.Substring(1) + "...");
 
-            if (!(port is BoardPortDefinition))
-            {
-                collected = stream;
-                return true;
-            }
-
-            var board = Board();
-            if (board == null || !board.Deploy(stream, null))
-                return false;
-            if (rebootAfterDeploy)
-            {
-                board.Running = true;
-                board.Save();
-            }
+            collected = DeploymentStream.Build(blobs);
             return true;
         }
 
@@ -138,15 +108,9 @@ namespace MideVioronics.TinyCLR.Debugger
         public Debugging_Deployment_Status.DeviceConfiguration GetDeviceConfiguration(ref string deviceName)
         {
             var board = Board();
-            var info = new Debugging_Deployment_Status.SystemInfo();
-            if (board != null)
-            {
-                info.m_configuration = board.Config;
-                info.m_deviceName = board.DeviceName;
-            }
-
-            deviceName = info.m_deviceName;
-            return new Debugging_Deployment_Status.DeviceConfiguration(info);
+            deviceName = board?.DeviceName ?? string.Empty;
+            return new Debugging_Deployment_Status.DeviceConfiguration(
+                new Debugging_Deployment_Status.SystemInfo { m_configuration = board?.Config ?? 0 });
         }
 
         /// <summary>
@@ -214,24 +178,19 @@ namespace MideVioronics.TinyCLR.Debugger
             return true;
         }
 
-        public Debugging_Deployment_Status.Reply Deployment_GetStatus(Debugging_Deployment_Status.RequestFlag flags, uint firstRegion, uint regionCount)
+        /// <summary>
+        /// The answer to RequestFlag.Storage (the only request here): the regions from firstRegion on (regionCount
+        /// of them, 0 for all) and the erase word.
+        /// </summary>
+        public Debugging_Deployment_Status.ReplyEx Deployment_GetStatus(Debugging_Deployment_Status.RequestFlag flags, uint firstRegion, uint regionCount)
         {
             var board = Board();
             if (board == null)
                 return null;
 
             var regions = board.Regions.Skip((int)firstRegion).Take(regionCount == 0 ? int.MaxValue : (int)regionCount).ToList();
-            var start = board.Regions.Count > 0 ? board.Regions[0].Address : 0;
-            var length = (uint)Math.Min(uint.MaxValue, board.Capacity);
-
-            if ((flags & Debugging_Deployment_Status.RequestFlag.Storage) == 0)
-                return new Debugging_Deployment_Status.Reply { m_entryPoint = start, m_storageStart = start, m_storageLength = length };
-
             return new Debugging_Deployment_Status.ReplyEx
             {
-                m_entryPoint = start,
-                m_storageStart = start,
-                m_storageLength = length,
                 m_eraseWord = board.EraseWord,
                 m_data = regions.Select(r => new Debugging_Deployment_Status.FlashSector
                 {
@@ -258,9 +217,12 @@ namespace MideVioronics.TinyCLR.Debugger
             return true;
         }
 
+        /// <summary>
+        /// Closes the port; what a TCA port collected goes with it.
+        /// </summary>
         public void Dispose()
         {
-            started = false;
+            collected = null;
         }
 
         /// <summary>

@@ -115,28 +115,22 @@ namespace MideVioronics.TinyCLR.Debugger.Management
             Version Version { get; }
         }
 
-        public interface IMFDeviceInfo
-        {
-            string HalDeviceName { get; }
-            string HalManufacturerName { get; }
-            Version HalBuildVersion { get; }
-            Version SolutionBuildVersion { get; }
-            IEnumerable<IAssemblyInfo> Assemblies { get; }
-        }
-
         sealed class AssemblyInfo : IAssemblyInfo
         {
             public string Name { get; set; }
             public Version Version { get; set; }
         }
 
-        sealed class DeviceInfo : IMFDeviceInfo
+        /// <summary>
+        /// What the board reports of itself.
+        /// </summary>
+        public sealed class DeviceInfo
         {
-            public string HalDeviceName { get; set; }
-            public string HalManufacturerName { get; set; }
-            public Version HalBuildVersion { get; set; }
-            public Version SolutionBuildVersion { get; set; }
-            public IEnumerable<IAssemblyInfo> Assemblies { get; set; }
+            public string HalDeviceName { get; internal set; }
+            public string HalManufacturerName { get; internal set; }
+            public Version HalBuildVersion { get; internal set; }
+            public Version SolutionBuildVersion { get; internal set; }
+            public IEnumerable<IAssemblyInfo> Assemblies { get; internal set; }
         }
 
         public delegate void OnProgressHandler(long value, long total, string status);
@@ -158,7 +152,7 @@ namespace MideVioronics.TinyCLR.Debugger.Management
         /// <summary>
         /// Asked of the board each time it is read.
         /// </summary>
-        public IMFDeviceInfo MFDeviceInfo
+        public DeviceInfo MFDeviceInfo
         {
             get
             {

@@ -100,8 +100,6 @@ namespace MideVioronics.TinyCLR.Debugger
                 .ToList();
         }
 
-        public static SimulatedBoard ByDebugPort(string port) => All().FirstOrDefault(b => !b.IsLoader && b.Port == port);
-
         public static SimulatedBoard ByLoaderPort(string port) => All().FirstOrDefault(b => b.IsLoader && b.LoaderPort == port);
 
         /// <summary>

@@ -11,16 +11,6 @@ namespace MideVioronics.TinyCLR.Debugger.WireProtocol.Commands
             Storage = 0x1
         }
 
-        /// <summary>
-        /// The answer without the storage request: where the deployment area starts and how long it is.
-        /// </summary>
-        public class Reply
-        {
-            public uint m_entryPoint;
-            public uint m_storageStart;
-            public uint m_storageLength;
-        }
-
         public struct FlashSector
         {
             public uint m_Address;
@@ -32,19 +22,18 @@ namespace MideVioronics.TinyCLR.Debugger.WireProtocol.Commands
         /// <summary>
         /// The answer to RequestFlag.Storage: each deployment region and the erase word.
         /// </summary>
-        public class ReplyEx : Reply
+        public class ReplyEx
         {
             public uint m_eraseWord;
             public FlashSector[] m_data;
         }
 
         /// <summary>
-        /// What the board reports of itself: its configuration word and its device name.
+        /// What the board reports of itself: its configuration word.
         /// </summary>
         public class SystemInfo
         {
             public uint m_configuration;
-            public string m_deviceName = string.Empty;
         }
 
         /// <summary>
@@ -85,13 +74,7 @@ namespace MideVioronics.TinyCLR.Debugger.WireProtocol.Commands
             public static DeviceConfiguration operator &(DeviceConfiguration a, DeviceConfiguration b) => new DeviceConfiguration(a.value & b.value);
             public static DeviceConfiguration operator |(DeviceConfiguration a, DeviceConfiguration b) => new DeviceConfiguration(a.value | b.value);
             public static DeviceConfiguration operator ~(DeviceConfiguration a) => new DeviceConfiguration(~a.value);
-            public static bool operator ==(DeviceConfiguration a, DeviceConfiguration b) => a.value == b.value;
-            public static bool operator !=(DeviceConfiguration a, DeviceConfiguration b) => a.value != b.value;
             public static implicit operator uint(DeviceConfiguration a) => a.value;
-
-            public override bool Equals(object obj) => obj is DeviceConfiguration other && other.value == value;
-            public override int GetHashCode() => (int)value;
-            public override string ToString() => "0x" + value.ToString("X8");
         }
     }
 }
