@@ -43,7 +43,7 @@ namespace MideVioronics.TinyCLR.Config
             }
         }
 
-        public static bool TryParseHex(string hex, out uint value)
+        private static bool TryParseHex(string hex, out uint value)
         {
             try
             {

@@ -1,7 +1,7 @@
 namespace MideVioronics.TinyCLR.Config
 {
     /// <summary>
-    /// One storage region of the board's deployment map.
+    /// One storage region of the board's deployment map (the erase word it is made with is not kept: nothing reads it).
     /// </summary>
     public sealed class DeploymentRegion
     {
@@ -11,13 +11,11 @@ namespace MideVioronics.TinyCLR.Config
             SectorSize = sectorSize;
             SectorCount = sectorCount;
             IsSecured = secure;
-            EraseWord = eraseWord;
         }
 
         public uint Address { get; }
         public uint SectorSize { get; }
         public uint SectorCount { get; }
         public bool IsSecured { get; }
-        public byte EraseWord { get; }
     }
 }

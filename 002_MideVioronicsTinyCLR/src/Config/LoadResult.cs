@@ -12,21 +12,22 @@ namespace MideVioronics.TinyCLR.Config
     {
         public byte[] Data { get; }
         public UploadFormat Format { get; }
-        public string Hash { get; }
+
+        readonly string hash;
 
         public LoadResult(byte[] data, UploadFormat format, string hash)
         {
             Data = data;
             Format = format;
-            Hash = hash;
+            this.hash = hash;
         }
 
         public bool VerifyHash()
         {
             using (var sha = SHA256.Create())
             {
-                var hash = string.Concat(sha.ComputeHash(Data).Select(b => b.ToString("x2")));
-                return string.Equals(hash, Hash?.Trim(), StringComparison.OrdinalIgnoreCase);
+                var actual = string.Concat(sha.ComputeHash(Data).Select(b => b.ToString("x2")));
+                return string.Equals(actual, this.hash?.Trim(), StringComparison.OrdinalIgnoreCase);
             }
         }
     }
