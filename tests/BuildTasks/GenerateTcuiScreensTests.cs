@@ -66,6 +66,7 @@ namespace App.Settings { public partial class SettingsScreen {
                 var build = Process.Start(new ProcessStartInfo("dotnet", "build -nologo --disable-build-servers")
                 {
                     WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true,
+                    Environment = { ["TMPDIR"] = dir }, // the SDK's own temporary folders go with the app
                 });
                 var output = build.StandardOutput.ReadToEnd();
                 build.WaitForExit();

@@ -21,6 +21,11 @@ namespace MideVioronics.TinyCLR.Tests.Config
     {
         private const string Variable = "TINYCLR_SIM_BOARDS";
 
+        /// <summary>
+        /// An application key in the form the commands take.
+        /// </summary>
+        public const string Key = "00-11-22-33-44-55-66-77-88-99-AA-BB-CC-DD-EE-FF";
+
         private readonly string previous = Environment.GetEnvironmentVariable(Variable);
 
         public SimulatedBoards()

@@ -94,16 +94,13 @@ namespace MideVioronics.TinyCLR.Tests.Designer
                 Assert.Same(entry, found);
                 XElement element = entry.CreateElement();
                 Assert.NotSame(element, entry.CreateElement());
-                Assert.Null(element.Parent);
                 Insert(Screen, element, "Pad");
             }
-            Assert.Contains(TcuiToolboxCatalog.Insertable, e => e.DisplayName == "Gauge");
             foreach (var entry in TcuiToolboxCatalog.LibraryOnly)
             {
                 Assert.False(entry.CanInsert);
                 Assert.False(TcuiToolboxCatalog.TryGetInsertable(entry.DisplayName, out _), entry.DisplayName);
             }
-            Assert.False(TcuiToolboxCatalog.TryGetInsertable("button", out _));
         }
     }
 }

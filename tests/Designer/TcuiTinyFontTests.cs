@@ -7,9 +7,9 @@ namespace MideVioronics.TinyCLR.Tests.Designer
 {
     public class TcuiTinyFontTests
     {
-        // A 6 x 2 bitmap font: 'A' (3 wide, left margin 1) and 'B' (2 wide, right margin 1) in one
-        // range, 'a' (1 wide) in a second range placed at x 5; line height 2 + external leading 1.
-        private static string WriteFont(byte bitsPerPixel = 1, int cut = 0)
+        // Writes to a file and loads a 6 x 2 bitmap font: 'A' (3 wide, left margin 1) and 'B' (2 wide, right margin 1)
+        // in one range, 'a' (1 wide) in a second range placed at x 5; line height 2 + external leading 1.
+        private static TcuiTinyFont LoadFont(byte bitsPerPixel = 1, int cut = 0)
         {
             var stream = new MemoryStream();
             var w = new BinaryWriter(stream);
@@ -30,14 +30,21 @@ namespace MideVioronics.TinyCLR.Tests.Designer
             w.Write(1u << 0 | 1u << 4 | 1u << 5); // row 0: A's column 0, B's column 1, a
             w.Write(1u << 2);                      // row 1: A's column 2
             string path = Path.GetTempFileName();
-            File.WriteAllBytes(path, stream.ToArray().Take((int)stream.Length - cut).ToArray());
-            return path;
+            try
+            {
+                File.WriteAllBytes(path, stream.ToArray().Take((int)stream.Length - cut).ToArray());
+                return TcuiTinyFont.TryLoadFile(path);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
         }
 
         [Fact]
         public void ReadsAFontFileAndDrawsTextWithIt()
         {
-            TcuiTinyFont font = TcuiTinyFont.TryLoadFile(WriteFont());
+            TcuiTinyFont font = LoadFont();
             Assert.NotNull(font);
             Assert.Equal(3, font.LineHeight);
             font.Measure("AB\na?", out int width, out int height);
@@ -56,8 +63,8 @@ namespace MideVioronics.TinyCLR.Tests.Designer
         public void TryLoadFileReturnsNullForFilesItCannotRead()
         {
             Assert.Null(TcuiTinyFont.TryLoadFile(Path.Combine(Path.GetTempPath(), "no-such-font.tinyfnt")));
-            Assert.Null(TcuiTinyFont.TryLoadFile(WriteFont(cut: 4)));
-            Assert.Null(TcuiTinyFont.TryLoadFile(WriteFont(bitsPerPixel: 2)));
+            Assert.Null(LoadFont(cut: 4));
+            Assert.Null(LoadFont(bitsPerPixel: 2));
         }
     }
 }

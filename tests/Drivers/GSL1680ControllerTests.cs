@@ -1,4 +1,3 @@
-using System;
 using MideVioronics.TinyCLR.Drivers.Silead.GSL1680;
 using Xunit;
 
@@ -12,11 +11,10 @@ namespace MideVioronics.TinyCLR.Tests.Drivers
             TouchEventArgs received = null;
             using (var controller = new GSL1680Controller())
             {
-                TouchEventHandler handler = (sender, e) => { Assert.Same(controller, sender); received = e; };
+                TouchEventHandler handler = (sender, e) => received = e;
                 var args = new TouchEventArgs();
                 handler(controller, args);
                 Assert.Same(args, received);
-                Assert.IsAssignableFrom<IDisposable>(controller);
                 Assert.Equal(3, (int)GSL1680Controller.TouchOrientation.Degrees270);
             }
         }

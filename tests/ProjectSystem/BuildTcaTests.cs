@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using MideVioronics.TinyCLR.Tests.Config;
 using Xunit;
+using static MideVioronics.TinyCLR.Tests.Config.SimulatedBoards;
 
 namespace MideVioronics.TinyCLR.Tests.ProjectSystem
 {
@@ -79,8 +80,6 @@ namespace MideVioronics.TinyCLR.Tests.ProjectSystem
     [Collection("SimulatedBoards")]
     public class BuildTcaTests : IClassFixture<BoardAppProject>
     {
-        private const string Key = "00-11-22-33-44-55-66-77-88-99-AA-BB-CC-DD-EE-FF";
-
         private readonly BoardAppProject app;
 
         public BuildTcaTests(BoardAppProject app)
@@ -91,7 +90,7 @@ namespace MideVioronics.TinyCLR.Tests.ProjectSystem
         // Runs the command line as Main does; fails with what it printed unless it succeeds.
         private static string Succeeds(params string[] args)
         {
-            var code = SimulatedBoards.Run(out var log, args);
+            var code = Run(out var log, args);
             Assert.True(code == 0, log);
             return log;
         }
@@ -128,7 +127,7 @@ namespace MideVioronics.TinyCLR.Tests.ProjectSystem
 
             Succeeds("-cmd:build-tca", "--project:" + this.app.Project, "--out:" + defaults);
             Assert.StartsWith("Version: 0.0.0.1", File.ReadAllText(Path.Combine(defaults, "BoardApp.key.txt")));
-            Assert.Equal(-3, SimulatedBoards.Run(out var log, "-cmd:tca-info", "--file:" + Path.Combine(defaults, "BoardApp.tca"), "--key:" + Key));
+            Assert.Equal(-3, Run(out var log, "-cmd:tca-info", "--file:" + Path.Combine(defaults, "BoardApp.tca"), "--key:" + Key));
 
             File.WriteAllText(tcaJson, "{ \"AppKey\": \"" + Key + "\", \"AppVersion\": \"2.3.4.5\" }");
             try
@@ -147,12 +146,12 @@ namespace MideVioronics.TinyCLR.Tests.ProjectSystem
         [Fact]
         public void BuildTca_ErrorExits()
         {
-            Assert.Equal(-4, SimulatedBoards.Run(out var log, "-cmd:build-tca"));
+            Assert.Equal(-4, Run(out var log, "-cmd:build-tca"));
 
-            Assert.Equal(-3, SimulatedBoards.Run(out log, "-cmd:build-tca", "--project:" + Path.Combine(this.app.Root, "none.csproj")));
+            Assert.Equal(-3, Run(out log, "-cmd:build-tca", "--project:" + Path.Combine(this.app.Root, "none.csproj")));
             Assert.Contains("Invalid project path.", log);
 
-            Assert.Equal(-3, SimulatedBoards.Run(out log, "-cmd:build-tca", "--project:" + this.app.BrokenProject));
+            Assert.Equal(-3, Run(out log, "-cmd:build-tca", "--project:" + this.app.BrokenProject));
             Assert.Contains("Build failed.", log);
             Assert.Contains("error CS", log);
         }
