@@ -209,7 +209,7 @@ namespace MideVioronics.TinyCLR.UI.BuildTasks
                         break;
                     case "Column":
                         this.Line(target + ".Columns.Add(new " + Ui + "Controls.DataGridColumn(" + Quote((string)child.Attribute("Label") ?? "") + ", " +
-                            this.Convert(child, "Width", (string)child.Attribute("Width") ?? "0", "int") + "));");
+                            this.Convert(child, "Width", OrDefault(child, "Width", "0"), "int") + "));");
                         break;
                     case "Row":
                         this.Line(target + ".Rows.Add(new string[] { " +
@@ -217,12 +217,11 @@ namespace MideVioronics.TinyCLR.UI.BuildTasks
                         break;
                     case "Point":
                         this.Line(target + ".Points.Add(new " + Ui + "Controls.ChartPoint(" + Quote((string)child.Attribute("Name") ?? "") + ", " +
-                            this.Convert(child, "Value", (string)child.Attribute("Value") ?? "0", "double") + "));");
+                            this.Convert(child, "Value", OrDefault(child, "Value", "0"), "double") + "));");
                         break;
                     case "Run":
-                        var color = ((string)child.Attribute("Color"))?.Trim();
                         this.Line(target + ".TextRuns.Add(new " + Ui + "Controls.TextRun(" + Quote((string)child.Attribute("Text") ?? "") + ", " +
-                            this.Convert(child, "Color", string.IsNullOrEmpty(color) ? "Black" : color, "color") + "));");
+                            this.Convert(child, "Color", OrDefault(child, "Color", "Black"), "color") + "));");
                         break;
                     case "Break":
                         this.Line(target + ".TextRuns.Add(" + Ui + "Controls.TextRun.EndOfLine);");
@@ -257,7 +256,7 @@ namespace MideVioronics.TinyCLR.UI.BuildTasks
         // The library type of an element (or the screen whose Class it names); returns the name its properties are known by.
         private string Resolve(XElement element, out string type)
         {
-            var name = element.Name.LocalName == "TextBlock" ? "Text" : element.Name.LocalName;
+            var name = element.Name.LocalName;
             if (ElementTypes.TryGetValue(name, out type))
             {
                 type = Ui + type + "." + name;
@@ -367,6 +366,13 @@ namespace MideVioronics.TinyCLR.UI.BuildTasks
             return new InvalidDataException(message + line);
         }
 
+        // An attribute's value, or the default a missing one takes when it is blank.
+        private static string OrDefault(XElement element, string name, string fallback)
+        {
+            var value = ((string)element.Attribute(name))?.Trim();
+            return string.IsNullOrEmpty(value) ? fallback : value;
+        }
+
         private static string Quote(string text)
         {
             return "@\"" + text.Replace("\"", "\"\"") + "\"";
@@ -396,8 +402,9 @@ namespace MideVioronics.TinyCLR.UI.BuildTasks
             var map = new Dictionary<string, string[]>(StringComparer.Ordinal);
             foreach (var file in Directory.EnumerateFiles(projectDir ?? start, "*.tcui", SearchOption.AllDirectories))
             {
-                var parts = file.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-                if (parts.Contains("bin") || parts.Contains("obj"))
+                var top = file.Substring((projectDir ?? start).Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
+                    .Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)[0]; // the project's own bin/ and obj/
+                if (top == "bin" || top == "obj")
                     continue;
                 try
                 {

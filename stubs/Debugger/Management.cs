@@ -252,7 +252,7 @@ namespace MideVioronics.TinyCLR.Debugger.Management
         public bool Deploy(byte[] deployment)
         {
             var board = Board();
-            return board != null && board.Deploy(deployment, (done, total) => OnProgress?.Invoke(done, total, "Deploying..."));
+            return board != null && board.Deploy(deployment, (done, total) => OnProgress?.Invoke(done, total, "Deploying " + done + "/" + total));
         }
 
         /// <summary>

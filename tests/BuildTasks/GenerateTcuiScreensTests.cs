@@ -50,7 +50,8 @@ namespace App.Settings { public partial class SettingsScreen {
         [Fact]
         public void AppBuildTurnsItsScreensIntoCodeThatBuildsTheirTree()
         {
-            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tcui-app-" + Guid.NewGuid().ToString("N"))).FullName;
+            var root = Path.Combine(Path.GetTempPath(), "tcui-app-" + Guid.NewGuid().ToString("N"));
+            var dir = Directory.CreateDirectory(Path.Combine(root, "obj", "app")).FullName; // under a folder named obj, not the app's own
             try
             {
                 var tasks = AppDomain.CurrentDomain.BaseDirectory; // the task, its .targets and the UI library are copied there
@@ -63,14 +64,7 @@ namespace App.Settings { public partial class SettingsScreen {
                 File.WriteAllText(Path.Combine(dir, "Settings", "SettingsScreen.tcui"), SettingsScreen);
                 File.WriteAllText(Path.Combine(dir, "Screens.cs"), CodeBehind);
 
-                var build = Process.Start(new ProcessStartInfo("dotnet", "build -nologo --disable-build-servers")
-                {
-                    WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true,
-                    Environment = { ["TMPDIR"] = dir }, // the SDK's own temporary folders go with the app
-                });
-                var output = build.StandardOutput.ReadToEnd();
-                build.WaitForExit();
-                Assert.True(build.ExitCode == 0, output);
+                Build(dir);
                 Assert.True(File.Exists(Path.Combine(dir, "MainScreen.tcui.g.cs")));
                 Assert.True(File.Exists(Path.Combine(dir, "Settings", "SettingsScreen.tcui.g.cs")));
 
@@ -114,10 +108,18 @@ namespace App.Settings { public partial class SettingsScreen {
                 input.Text = "abcd";
                 check.RaiseTouchUp(new TouchEventArgs(1, 1));
                 Assert.Equal("click;text;unchecked;", Field(main, "Seen"));
+
+                // a screen renamed with its class and code-behind: its old .tcui.g.cs stays beside it and is not compiled
+                File.Delete(Path.Combine(dir, "MainScreen.tcui"));
+                File.WriteAllText(Path.Combine(dir, "HomeScreen.tcui"), MainScreen.Replace("MainScreen", "HomeScreen"));
+                File.WriteAllText(Path.Combine(dir, "Settings", "SettingsScreen.tcui"), SettingsScreen.Replace("MainScreen", "HomeScreen"));
+                File.WriteAllText(Path.Combine(dir, "Screens.cs"), CodeBehind.Replace("MainScreen", "HomeScreen"));
+                Build(dir);
+                Assert.True(File.Exists(Path.Combine(dir, "MainScreen.tcui.g.cs")));
             }
             finally
             {
-                Directory.Delete(dir, true);
+                Directory.Delete(root, true);
             }
         }
 
@@ -135,9 +137,12 @@ namespace App.Settings { public partial class SettingsScreen {
         }
 
         [Fact]
-        public void GenerateTakesFontsAndImagesFromTheAppResources()
+        public void GenerateTakesFontsAndImagesFromTheAppResourcesAndBlankValuesAsMissing()
         {
-            var code = Generate("<Canvas Class=\"A.B\" Background=\"image:Sky\"><Text Font=\"Droid12\" /></Canvas>");
+            var code = Generate("<Canvas Class=\"A.B\" Background=\"image:Sky\"><Text Font=\"Droid12\" />" +
+                "<DataGrid><Column Label=\"L\" Width=\"\" /></DataGrid><Chart><Point Name=\"P\" Value=\" \" /></Chart></Canvas>");
+            Assert.Contains("DataGridColumn(@\"L\", 0));", code);
+            Assert.Contains("ChartPoint(@\"P\", 0d));", code);
             Assert.Contains("this.Background = new global::MideVioronics.TinyCLR.UI.Media.ImageBrush(global::MideVioronics.TinyCLR.UI.Media.BitmapImage.FromResource(typeof(global::A.B).Assembly, @\"Sky\"));", code);
             Assert.Contains("element1.Font = global::MideVioronics.TinyCLR.UI.Media.Font.FromResource(typeof(global::A.B).Assembly, @\"Droid12\");", code);
         }
@@ -180,6 +185,18 @@ namespace App.Settings { public partial class SettingsScreen {
             {
                 Directory.Delete(dir, true);
             }
+        }
+
+        private static void Build(string dir)
+        {
+            var build = Process.Start(new ProcessStartInfo("dotnet", "build -nologo --disable-build-servers")
+            {
+                WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true,
+                Environment = { ["TMPDIR"] = dir }, // the SDK's own temporary folders go with the app
+            });
+            var output = build.StandardOutput.ReadToEnd();
+            build.WaitForExit();
+            Assert.True(build.ExitCode == 0, output);
         }
 
         private static object Field(object screen, string name)
