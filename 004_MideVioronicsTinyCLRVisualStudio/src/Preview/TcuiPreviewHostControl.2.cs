@@ -157,6 +157,7 @@ namespace MideVioronics.TinyCLR.VisualStudio.UI.Designer.Preview
 
 			string handler = GenerateHandlerName(node, type, evt);   // Name_Event, unique
 			ApplyEventHandler(node, evt, handler);                   // wire + generate the stub
+			BuildPropertyPanel(node);                                // the event's box shows the new handler
 			OpenHandlerInEditor(handler);                            // and go edit it
 		}
 

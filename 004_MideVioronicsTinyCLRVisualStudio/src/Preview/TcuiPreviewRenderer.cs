@@ -214,7 +214,7 @@ namespace MideVioronics.TinyCLR.VisualStudio.UI.Designer.Preview
                     {
                         BorderBrush = BrushOf(TcuiModel.Attr(el, "BorderBrush")) ?? Brushes.Black,
                         BorderThickness = new Thickness(TcuiModel.IntOr(el, "BorderThickness", 1)),
-                        Background = BrushOf(TcuiModel.Attr(el, "Background")),
+                        Background = BrushOf(TcuiModel.Attr(el, "Background")) ?? Brushes.Transparent,
                         CornerRadius = new CornerRadius(TcuiModel.IntOr(el, "CornerRadius", 0)),
                         Child = First(el)
                     };
@@ -375,7 +375,7 @@ namespace MideVioronics.TinyCLR.VisualStudio.UI.Designer.Preview
                         Margin = new Thickness(0, 8, 0, 0),
                         BorderBrush = BrushOf(TcuiModel.Attr(el, "BorderColor")) ?? Brushes.Gray,
                         BorderThickness = new Thickness(1),
-                        Background = BrushOf(TcuiModel.Attr(el, "Background")),
+                        Background = BrushOf(TcuiModel.Attr(el, "Background")) ?? Brushes.Transparent,
                         Padding = new Thickness(4, 10, 4, 4),
                         Child = First(el)
                     });
@@ -536,7 +536,7 @@ namespace MideVioronics.TinyCLR.VisualStudio.UI.Designer.Preview
             var grid = new Grid { Background = BrushOf(TcuiModel.Attr(el, "ItemsBackColor")) ?? Brushes.White, ClipToBounds = true, VerticalAlignment = VerticalAlignment.Top };
             foreach (XElement col in columns)
             {
-                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = TcuiModel.TryInt(col, "Width", out int cw) ? new GridLength(cw) : new GridLength(1, GridUnitType.Star) });
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = TcuiModel.TryInt(col, "Width", out int cw) ? new GridLength(Math.Max(0, cw)) : new GridLength(1, GridUnitType.Star) });
             }
             int r = 0;
             if (headers && columns.Count > 0)
@@ -627,7 +627,7 @@ namespace MideVioronics.TinyCLR.VisualStudio.UI.Designer.Preview
             }
             double start = gap + (360 - sweep) / 2;
             var center = new Point(w / 2, h * Math.Min(1, Math.Max(0, TcuiModel.DoubleOrNull(el, "NeedleCenterY") ?? 0.5)));
-            double radius = Math.Min(w, h) / 2 - 2;
+            double radius = Math.Max(0, Math.Min(w, h) / 2 - 2);
             Brush fore = BrushOf(TcuiModel.Attr(el, "ForeColor")) ?? Brushes.White;
             Point At(double angle, double r) => new Point(center.X + r * Math.Cos(angle * Math.PI / 180), center.Y + r * Math.Sin(angle * Math.PI / 180));
 
@@ -702,7 +702,7 @@ namespace MideVioronics.TinyCLR.VisualStudio.UI.Designer.Preview
                 line.Add(new Point(x, y));
                 if (mode == "RectangleMode")
                 {
-                    var bar = new Rectangle { Width = Math.Max(1, step * 0.6), Height = bottom - y, Fill = pointBrush };
+                    var bar = new Rectangle { Width = Math.Max(1, step * 0.6), Height = Math.Max(0, bottom - y), Fill = pointBrush };
                     Canvas.SetLeft(bar, x - bar.Width / 2);
                     Canvas.SetTop(bar, y);
                     chart.Children.Add(bar);
@@ -793,7 +793,7 @@ namespace MideVioronics.TinyCLR.VisualStudio.UI.Designer.Preview
             return string.Join("\n", lines);
         }
 
-        // "Star:2", "2*", "Auto", "Pixel:40" or "40"; empty is one star.
+        // "Star:2", "Auto" or "40"; empty is one star.
         private static GridLength Length(string s)
         {
             s = (s ?? "").Trim();
@@ -801,10 +801,8 @@ namespace MideVioronics.TinyCLR.VisualStudio.UI.Designer.Preview
             {
                 return GridLength.Auto;
             }
-            bool star = s.Length == 0 || s.StartsWith("Star", StringComparison.OrdinalIgnoreCase) || s.EndsWith("*", StringComparison.Ordinal);
-            string number = s.StartsWith("Star", StringComparison.OrdinalIgnoreCase) ? s.Substring(4).TrimStart(':')
-                : s.StartsWith("Pixel", StringComparison.OrdinalIgnoreCase) ? s.Substring(5).TrimStart(':')
-                : s.TrimEnd('*');
+            bool star = s.Length == 0 || s.StartsWith("Star", StringComparison.OrdinalIgnoreCase);
+            string number = s.StartsWith("Star", StringComparison.OrdinalIgnoreCase) ? s.Substring(4).TrimStart(':') : s;
             bool parsed = double.TryParse(number, NumberStyles.Float, CultureInfo.InvariantCulture, out double value);
             if (star)
             {
