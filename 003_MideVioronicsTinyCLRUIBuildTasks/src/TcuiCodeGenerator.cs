@@ -256,7 +256,7 @@ namespace MideVioronics.TinyCLR.UI.BuildTasks
         // The library type of an element (or the screen whose Class it names); returns the name its properties are known by.
         private string Resolve(XElement element, out string type)
         {
-            var name = element.Name.LocalName;
+            var name = element.Name.LocalName == "TextBlock" ? "Text" : element.Name.LocalName;
             if (ElementTypes.TryGetValue(name, out type))
             {
                 type = Ui + type + "." + name;

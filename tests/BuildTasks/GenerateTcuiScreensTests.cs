@@ -140,9 +140,10 @@ namespace App.Settings { public partial class SettingsScreen {
         public void GenerateTakesFontsAndImagesFromTheAppResourcesAndBlankValuesAsMissing()
         {
             var code = Generate("<Canvas Class=\"A.B\" Background=\"image:Sky\"><Text Font=\"Droid12\" />" +
-                "<DataGrid><Column Label=\"L\" Width=\"\" /></DataGrid><Chart><Point Name=\"P\" Value=\" \" /></Chart></Canvas>");
+                "<DataGrid><Column Label=\"L\" Width=\"\" /></DataGrid><Chart><Point Name=\"P\" Value=\" \" /></Chart><TextBlock Name=\"Legacy\" /></Canvas>");
             Assert.Contains("DataGridColumn(@\"L\", 0));", code);
             Assert.Contains("ChartPoint(@\"P\", 0d));", code);
+            Assert.Contains("this.Legacy = new global::MideVioronics.TinyCLR.UI.Controls.Text();", code);
             Assert.Contains("this.Background = new global::MideVioronics.TinyCLR.UI.Media.ImageBrush(global::MideVioronics.TinyCLR.UI.Media.BitmapImage.FromResource(typeof(global::A.B).Assembly, @\"Sky\"));", code);
             Assert.Contains("element1.Font = global::MideVioronics.TinyCLR.UI.Media.Font.FromResource(typeof(global::A.B).Assembly, @\"Droid12\");", code);
         }

@@ -239,6 +239,7 @@ namespace MideVioronics.TinyCLR.VisualStudio.UI.Designer.Preview
                     return new Border { Background = back, BorderBrush = Brushes.Gray, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(radius), Child = label };
                 }
                 case "Text":
+                case "TextBlock":
                 {
                     string text = TcuiModel.Attr(el, "TextContent") ?? TcuiModel.Attr(el, "Text") ?? "";
                     FrameworkElement t = Text(text, el, BrushOf(TcuiModel.Attr(el, "Foreground")) ?? Brushes.Black,
