@@ -131,6 +131,10 @@ namespace MideVioronics.TinyCLR.Config {
                 this.UpdateConnectionButtons();
                 this.StatusLabel.Content = "Connected.";
             } catch (Exception) {
+                if (this.connection != null) {
+                    this.CloseConnection();
+                }
+                this.UpdateDeviceInfo();
                 this.StatusLabel.Content = "Connection failed.";
             }
         }
@@ -327,6 +331,9 @@ namespace MideVioronics.TinyCLR.Config {
                 }
 
                 if (diff.Count > 1) {
+                    this.UpdatePortList();
+                    this.UpdateConnectionButtons();
+                    this.UpdateDeviceInfo();
                     this.StatusLabel.Content = "Too many ports found.";
                     this.IsEnabled = true;
                     return;
@@ -345,10 +352,12 @@ namespace MideVioronics.TinyCLR.Config {
                     string.Format("File uploading: {0:P0}", ee.BytesSent /
                     (double) (ee.BytesSent + ee.BytesRemaining)));
             loader.OnUploadProgress += progress;
+            bool uploaded = false;
             switch (await Task.Run(() => loader.Upload(result.Data,
                     result.Format))) {
                 case Bootloader.SerialInterface.UploadResult.Success:
                     this.StatusLabel.Content = "Upload complete.";
+                    uploaded = true;
                     break;
                 case Bootloader.SerialInterface.UploadResult.TransferError:
                     this.StatusLabel.Content =
@@ -365,6 +374,13 @@ namespace MideVioronics.TinyCLR.Config {
 
             loader.RunFirmware();
             loader.Disconnect();
+            if (!uploaded) {
+                this.UpdatePortList();
+                this.UpdateConnectionButtons();
+                this.UpdateDeviceInfo();
+                this.IsEnabled = true;
+                return;
+            }
 
             MFPortDefinition p = null;
             while (p == null) {

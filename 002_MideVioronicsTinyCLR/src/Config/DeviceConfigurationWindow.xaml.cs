@@ -271,15 +271,15 @@ namespace MideVioronics.TinyCLR.Config
                 result = (this.DeviceFriendlyName.Text[i] >= '0' && this.DeviceFriendlyName.Text[i] <= '9')
                             || (this.DeviceFriendlyName.Text[i] >= 'A' && this.DeviceFriendlyName.Text[i] <= 'Z')
                             || (this.DeviceFriendlyName.Text[i] >= 'a' && this.DeviceFriendlyName.Text[i] <= 'z');
-                if (result)
-                {
-                    result = (this.DeviceFriendlyName.Text.Length > 0 && this.DeviceFriendlyName.Text.Length < 32);
-                }
                 if (!result)
                 {
                     break;
                 }
 
+            }
+            if (result)
+            {
+                result = (this.DeviceFriendlyName.Text.Length > 0 && this.DeviceFriendlyName.Text.Length < 32);
             }
 
             return result;

@@ -186,7 +186,7 @@ namespace MideVioronics.TinyCLR.Config
                 var isSerial = this.port.Transport == TransportType.Serial;
                 var debugSerial = this.port.Name;
 
-                firmwarePort.RebootToBootloaderAsync();
+                firmwarePort.RebootToBootloaderAsync().GetAwaiter().GetResult();
 
                 Dispose();
                 String port = null;
@@ -232,8 +232,16 @@ namespace MideVioronics.TinyCLR.Config
             bEraseAllStarted = true;
             new Thread(new ThreadStart(EraseAllUpdateThread)).Start();
 
-            var res = ldr.Erase();
-            bEraseAllStarted = false;
+            var res = false;
+            try
+            {
+                res = ldr.Erase();
+            }
+            finally
+            {
+                bEraseAllStarted = false;
+                ldr.Disconnect();
+            }
 
             this.OnProgress(100, 100, "");
 
@@ -422,18 +430,23 @@ namespace MideVioronics.TinyCLR.Config
                     OnProgress(e.BytesSent, e.BytesSent + e.BytesRemaining, status);
             };
             ldr.OnUploadProgress += progressHandler;
-            switch (await Task.Run(() => ldr.Upload(data, format)))
+            try
             {
-                case SerialInterface.UploadResult.Success: status = Text.Text_FirmwareUpdate_Uploaded; break;
-                case SerialInterface.UploadResult.TransferError: status = Text.Text_FirmwareUpdate_TransferError; break;
-                case SerialInterface.UploadResult.CrcError: status = Text.Text_FirmwareUpdate_CorruptUpload; break;
-                default: throw new InvalidOperationException();
+                switch (await Task.Run(() => ldr.Upload(data, format)))
+                {
+                    case SerialInterface.UploadResult.Success: status = Text.Text_FirmwareUpdate_Uploaded; break;
+                    case SerialInterface.UploadResult.TransferError: status = Text.Text_FirmwareUpdate_TransferError; break;
+                    case SerialInterface.UploadResult.CrcError: status = Text.Text_FirmwareUpdate_CorruptUpload; break;
+                    default: throw new InvalidOperationException();
+                }
+
+                ldr.RunFirmware();
             }
-
-            ldr.OnUploadProgress -= progressHandler;
-            ldr.RunFirmware();
-
-            ldr.Disconnect();
+            finally
+            {
+                ldr.OnUploadProgress -= progressHandler;
+                ldr.Disconnect();
+            }
             return status;
         }
 

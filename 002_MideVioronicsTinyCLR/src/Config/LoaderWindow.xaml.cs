@@ -120,10 +120,17 @@ namespace MideVioronics.TinyCLR.Config
             // The whole control stays disabled while Erase runs off the UI thread, so no other
             // command uses the connection meanwhile.
             IsEnabled = false;
-            await Task.Run(() => connection.Erase());
+            var erased = false;
+            try
+            {
+                erased = await Task.Run(() => connection.Erase());
+            }
+            catch (Exception)
+            {
+            }
             IsEnabled = true;
 
-            StatusLabel.Content = "Erased.";
+            StatusLabel.Content = erased ? "Erased." : "Failed.";
         }
         private async void UpdateButtonClick(object sender, RoutedEventArgs e)
         {
@@ -148,7 +155,17 @@ namespace MideVioronics.TinyCLR.Config
             connection.OnUploadProgress += progress;
 
             // Names ending in "ghi" upload as GbiImage; any other, including .glb, as BinaryImage.
-            switch (await Task.Run(() => connection.Upload(File.ReadAllBytes(dlg.FileName), dlg.FileName.EndsWith("ghi", StringComparison.InvariantCultureIgnoreCase) ? UploadFormat.GbiImage : UploadFormat.BinaryImage)))
+            // A file that can't be read or a link that drops counts as a transfer error.
+            SerialInterface.UploadResult result;
+            try
+            {
+                result = await Task.Run(() => connection.Upload(File.ReadAllBytes(dlg.FileName), dlg.FileName.EndsWith("ghi", StringComparison.InvariantCultureIgnoreCase) ? UploadFormat.GbiImage : UploadFormat.BinaryImage));
+            }
+            catch (Exception)
+            {
+                result = SerialInterface.UploadResult.TransferError;
+            }
+            switch (result)
             {
                 case SerialInterface.UploadResult.Success:
                     StatusLabel.Content = "Upload complete.";

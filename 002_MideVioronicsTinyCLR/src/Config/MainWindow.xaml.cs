@@ -612,7 +612,13 @@ namespace MideVioronics.TinyCLR.Config
 
                 connection.ProgressUpdated += EraseAllProgressUpdated;
 
-                erased = await Task.Run(() => connection.EraseAll());
+                try
+                {
+                    erased = await Task.Run(() => connection.EraseAll());
+                }
+                catch (Exception)
+                {
+                }
                 connection.ProgressUpdated -= EraseAllProgressUpdated;
 
                 // After Erase All there is no reconnect. The connection is closed and the user
@@ -655,8 +661,14 @@ namespace MideVioronics.TinyCLR.Config
                     var currentPort = connectionManager.GetPorts();
 
                     // UpdateFirmwareFileButtonClick is async void and cannot be awaited. The two
-                    // loops below wait for it to disable the window and then re-enable it.
+                    // loops below wait for it to disable the window and then re-enable it. It
+                    // disables it before its first await, so a window still enabled means the
+                    // update was declined.
                     UpdateFirmwareFileButtonClick(sender, e);
+                    if (this.IsEnabled)
+                    {
+                        return;
+                    }
 
                     while (this.IsEnabled)
                     {
@@ -819,7 +831,12 @@ namespace MideVioronics.TinyCLR.Config
             }
             catch (Exception ex)
             {
+                if (connection != null)
+                {
+                    connection.ProgressUpdated -= LoadAppProgressUpdated;
+                }
                 StatusProgressBar.Visibility = Visibility.Hidden;
+                this.IsEnabled = true;
                 MessageBox.Show(ex.ToString(), Text.Text_Caption_Error, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
@@ -921,8 +938,8 @@ namespace MideVioronics.TinyCLR.Config
 
                 connection.ProgressUpdated -= SaveAppProgressUpdated;
 
-                StatusLabel.Foreground = successColor;
-                StatusLabel.Content = "Save completed.";
+                StatusLabel.Foreground = success ? successColor : failedColor;
+                StatusLabel.Content = success ? "Save completed." : "Operation failed.";
                 this.IsEnabled = true;
 
                 if (!success)
@@ -965,7 +982,15 @@ namespace MideVioronics.TinyCLR.Config
             StatusLabel.Foreground = defaultColor;
             StatusLabel.Content = "Updating...";
 
-            var update = await connection.UpdateFirmware();
+            string update;
+            try
+            {
+                update = await connection.UpdateFirmware();
+            }
+            catch (Exception)
+            {
+                update = Text.Text_FirmwareUpdate_TransferError;
+            }
 
             bool success = update.CompareTo(Text.Text_FirmwareUpdate_Uploaded) == 0;
             StatusLabel.Foreground = success ? successColor : failedColor;
@@ -994,12 +1019,19 @@ namespace MideVioronics.TinyCLR.Config
             // Decrypts only an in-memory copy of the first 1024 bytes. The file on disk is not
             // changed.
             var xtea = new Xtea(new uint[] { FW_UPLOAD_HEADER_K1, FW_UPLOAD_HEADER_K2, FW_UPLOAD_HEADER_K3, FW_UPLOAD_HEADER_K4 });
-            xtea.Decrypt(buffer, 0, 1024);
-
             var header = new UploadHeader();
+            try
+            {
+                xtea.Decrypt(buffer, 0, 1024);
 
-            var reader = new BinaryReader(new MemoryStream(buffer));
-            header.Deserialize(reader);
+                var reader = new BinaryReader(new MemoryStream(buffer));
+                header.Deserialize(reader);
+            }
+            catch (Exception)
+            {
+                MessageBox.Show(Text.Text_Invalid_Firmware_FilePath, Text.Text_Caption_Error, MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
 
             FwUpdateFilePath.Text = dialog.FileName;
             // Only the low byte of the header version is used to pick the suffix below.
@@ -1059,14 +1091,22 @@ namespace MideVioronics.TinyCLR.Config
 
             var buffer = File.ReadAllBytes(dialog.FileName);
             var xtea = new Xtea(new uint[] { APP_UPLOAD_HEADER_K1, APP_UPLOAD_HEADER_K2, APP_UPLOAD_HEADER_K3, APP_UPLOAD_HEADER_K4 });
-            // The header is read only so that a file that fails to decrypt or deserialize throws
-            // here, before its path is accepted.
-            xtea.Decrypt(buffer, 0, 1024);
+            // The header is read only so that a file that fails to decrypt or deserialize is
+            // refused here, before its path is accepted.
+            try
+            {
+                xtea.Decrypt(buffer, 0, 1024);
 
-            var header = new UploadHeader();
+                var header = new UploadHeader();
 
-            var reader = new BinaryReader(new MemoryStream(buffer));
-            header.Deserialize(reader);
+                var reader = new BinaryReader(new MemoryStream(buffer));
+                header.Deserialize(reader);
+            }
+            catch (Exception)
+            {
+                MessageBox.Show(Text.Text_Invalid_FileFormatOrKey, Text.Text_Caption_Error, MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
 
             AppUpdateFilePath.Text = dialog.FileName;
             AppSaveFilePath.Text = "";

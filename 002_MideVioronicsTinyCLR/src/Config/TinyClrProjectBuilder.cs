@@ -416,11 +416,11 @@ namespace MideVioronics.TinyCLR.Config
         {
             try
             {
-                return Assembly.ReflectionOnlyLoadFrom(path);
+                return Assembly.ReflectionOnlyLoad(File.ReadAllBytes(path));
             }
             catch
             {
-                return Assembly.LoadFrom(path);
+                return Assembly.Load(File.ReadAllBytes(path));
             }
         }
 

@@ -147,6 +147,7 @@ internal static class TcuiDocumentInserter
 
         if (!used.Contains(n))
         {
+            TcuiModel.SetName(element, n);
             used.Add(n);
             return;
         }
