@@ -660,20 +660,13 @@ namespace MideVioronics.TinyCLR.Config
                     // whatever is in the list now and was not in this snapshot.
                     var currentPort = connectionManager.GetPorts();
 
-                    // UpdateFirmwareFileButtonClick is async void and cannot be awaited. The two
-                    // loops below wait for it to disable the window and then re-enable it. It
-                    // disables it before its first await, so a window still enabled means the
-                    // update was declined.
+                    // UpdateFirmwareFileButtonClick is async void and cannot be awaited. It
+                    // disables the window before its first await, so a window still enabled means
+                    // the update was declined. The loop below waits for it to re-enable it.
                     UpdateFirmwareFileButtonClick(sender, e);
                     if (this.IsEnabled)
                     {
                         return;
-                    }
-
-                    while (this.IsEnabled)
-                    {
-                        await Task.Run(() => RefreshUI());
-                        await Task.Delay(100);
                     }
 
                     while (!this.IsEnabled)
