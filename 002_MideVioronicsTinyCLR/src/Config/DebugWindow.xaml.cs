@@ -59,11 +59,11 @@ namespace MideVioronics.TinyCLR.Config {
         }
 
         private void UpdateConnectionButtons() {
-            bool c = this.connection != null;
-            this.ConnectButton.IsEnabled = !c && this.ports.Any()
+            bool connected = this.connection != null;
+            this.ConnectButton.IsEnabled = !connected && this.ports.Any()
                     && this.PortListBox.SelectedIndex > 0;
-            this.DisconnectButton.IsEnabled = c;
-            this.PortListBox.IsEnabled = !c;
+            this.DisconnectButton.IsEnabled = connected;
+            this.PortListBox.IsEnabled = !connected;
         }
 
         private void UpdateDeviceInfo() {
@@ -312,8 +312,8 @@ namespace MideVioronics.TinyCLR.Config {
             await this.connection.RebootToBootloaderAsync();
             CloseConnection();
 
-            string port = null;
-            while (port == null) {
+            string loaderPort = null;
+            while (loaderPort == null) {
                 await Task.Delay(500);
                 List<string> newPorts =
                         Bootloader.SerialInterface.FindAvailableDevices();
@@ -321,12 +321,12 @@ namespace MideVioronics.TinyCLR.Config {
                         newPorts.Except(initialPorts).ToList();
 
                 if (diff.Count == 1) {
-                    port = diff.First();
+                    loaderPort = diff.First();
                     continue;
                 }
                 
                 if (isSerial && newPorts.Contains(debugSerial)) {
-                    port = debugSerial;
+                    loaderPort = debugSerial;
                     break;
                 }
 
@@ -341,7 +341,7 @@ namespace MideVioronics.TinyCLR.Config {
             }
 
             Bootloader.SerialInterface loader = new
-                    Bootloader.SerialInterface(port);
+                    Bootloader.SerialInterface(loaderPort);
             loader.Connect();
             loader.IncreaseSpeed();
 

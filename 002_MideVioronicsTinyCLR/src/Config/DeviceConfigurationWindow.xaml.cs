@@ -288,7 +288,7 @@ namespace MideVioronics.TinyCLR.Config
         {
             if (!this.DoCheckFriendlyName())
             {
-                MessageBoxResult result1 = MessageBox.Show(Text.Text_ApplyConfiguration_DeviceNameInvalid, "Error!", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(Text.Text_ApplyConfiguration_DeviceNameInvalid, "Error!", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 
@@ -299,13 +299,13 @@ namespace MideVioronics.TinyCLR.Config
             {
                 if (connection.SetDeviceConfiguration(this.newDeviceConfiguration, this.DeviceFriendlyName.Text))
                 {
-                    MessageBoxResult result1 = MessageBox.Show(Text.Text_ApplyConfiguration_Success, "Success!", MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show(Text.Text_ApplyConfiguration_Success, "Success!", MessageBoxButton.OK, MessageBoxImage.Information);
                     this.needReboot = true;
                     this.Close();
                 }
                 else
                 {
-                    MessageBoxResult result1 = MessageBox.Show(Text.Text_ApplyConfiguration_Failed, "Error!", MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show(Text.Text_ApplyConfiguration_Failed, "Error!", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }

@@ -25,7 +25,7 @@ namespace MideVioronics.TinyCLR.Config
         void UpdatePortList()
         {
             // Read before Clear, which drops the selection.
-            var p = (string)PortListBox.SelectedItem;
+            var selectedPort = (string)PortListBox.SelectedItem;
             PortListBox.Items.Clear();
             PortListBox.Items.Add("Please select a connection.");
 
@@ -36,7 +36,7 @@ namespace MideVioronics.TinyCLR.Config
 
             // Restores the earlier port; setting the index raises SelectionChanged, which
             // reconnects to it. A port no longer listed gives -1, leaving nothing selected.
-            PortListBox.SelectedIndex = p == null ? 0 : PortListBox.Items.IndexOf(p);
+            PortListBox.SelectedIndex = selectedPort == null ? 0 : PortListBox.Items.IndexOf(selectedPort);
         }
         void Disconnect(bool refresh)
         {

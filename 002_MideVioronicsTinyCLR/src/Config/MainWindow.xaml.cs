@@ -108,8 +108,7 @@ namespace MideVioronics.TinyCLR.Config
             var init = await Task.Run(() =>
             {
                 var manager = new ConnectionManager(null);
-                var DeviceList = manager.GetPorts();
-                return (Manager: manager, Ports: DeviceList);
+                return (Manager: manager, Ports: manager.GetPorts());
             });
 
             connectionManager = init.Manager;
@@ -200,9 +199,9 @@ namespace MideVioronics.TinyCLR.Config
         private void UpdateConnectionButtons()
         {
             bool isConnected = connection != null;
-            bool validFriendlyName = ports.Any() && PortListBox.SelectedIndex > 0;
+            bool deviceSelected = ports.Any() && PortListBox.SelectedIndex > 0;
 
-            if (isConnected && validFriendlyName)
+            if (isConnected && deviceSelected)
             {
                 ConnectButton.Content = "Disconnect";
             }
@@ -474,10 +473,10 @@ namespace MideVioronics.TinyCLR.Config
         /// </summary>
         private async void DeviceConfigurationButtonClick(object sender, RoutedEventArgs e)
         {
-            var rawDeviceConfig = string.Empty;
-            var deviceconfig = connection.GetDeviceConfiguration(ref rawDeviceConfig);
+            var deviceName = string.Empty;
+            var deviceconfig = connection.GetDeviceConfiguration(ref deviceName);
 
-            DeviceConfigurationWindow window = new DeviceConfigurationWindow(connection, deviceconfig, rawDeviceConfig) { ResizeMode = ResizeMode.CanResizeWithGrip };
+            DeviceConfigurationWindow window = new DeviceConfigurationWindow(connection, deviceconfig, deviceName) { ResizeMode = ResizeMode.CanResizeWithGrip };
             connection.PauseApp();
             window.ShowDialog();
             if (window.NeedReboot())
@@ -675,7 +674,7 @@ namespace MideVioronics.TinyCLR.Config
                         await Task.Delay(100);
                     }
 
-                    var t1 = DateTime.Now;
+                    var startTime = DateTime.Now;
                     int idx = 0;
                     bool found = false;
                     List<string> newPorts;
@@ -691,13 +690,13 @@ namespace MideVioronics.TinyCLR.Config
                         // "B" gives idx 2.
                         newPorts = connectionManager.GetPorts().Except(currentPort).ToList();
 
-                        if (newPorts.Count == 1 && newPorts.Count == 1)
+                        if (newPorts.Count == 1)
                         {
-                            var tp = newPorts.First();
+                            var newPort = newPorts.First();
 
                             foreach (var d in this.PortListBox.Items)
                             {
-                                if (d.ToString() == tp)
+                                if (d.ToString() == newPort)
                                 {
                                     found = true;
                                     break;
@@ -711,7 +710,7 @@ namespace MideVioronics.TinyCLR.Config
                             break;
                         }
 
-                        var diff = (DateTime.Now - t1);
+                        var diff = (DateTime.Now - startTime);
                         if (diff.TotalSeconds > timeout)
                         {
                             MessageBox.Show(Text.Text_FirmwareUpdate_TransferError, Text.Text_Caption_Error, MessageBoxButton.OK, MessageBoxImage.Error);
@@ -724,13 +723,13 @@ namespace MideVioronics.TinyCLR.Config
                     // passes.
                     DoConnect(sender, e, idx);
 
-                    t1 = DateTime.Now;
+                    startTime = DateTime.Now;
                     while (this.connection == null)
                     {
                         await Task.Run(() => RefreshUI());
                         await Task.Delay(100);
 
-                        var diff = (DateTime.Now - t1);
+                        var diff = (DateTime.Now - startTime);
                         if (diff.TotalSeconds > timeout)
                         {
                             MessageBox.Show(Text.Text_FirmwareUpdate_TransferError, Text.Text_Caption_Error, MessageBoxButton.OK, MessageBoxImage.Error);
@@ -1015,7 +1014,7 @@ namespace MideVioronics.TinyCLR.Config
             var header = new UploadHeader();
             try
             {
-                xtea.Decrypt(buffer, 0, 1024);
+                xtea.Decrypt(buffer, 0, (int)UploadHeader.TotalSize);
 
                 var reader = new BinaryReader(new MemoryStream(buffer));
                 header.Deserialize(reader);
@@ -1041,7 +1040,7 @@ namespace MideVioronics.TinyCLR.Config
             {
                 // For example, header version 0x01020305 has low byte 5, which is below 10, so it
                 // shows "1.2.3.5000".
-                FwUpdateVersionLable.Content = "Version: " + IntegerToVersion(header.Version) + (v < 10 ? "000" : "00"); ;
+                FwUpdateVersionLable.Content = "Version: " + IntegerToVersion(header.Version) + (v < 10 ? "000" : "00");
             }
             else
             {
@@ -1088,7 +1087,7 @@ namespace MideVioronics.TinyCLR.Config
             // refused here, before its path is accepted.
             try
             {
-                xtea.Decrypt(buffer, 0, 1024);
+                xtea.Decrypt(buffer, 0, (int)UploadHeader.TotalSize);
 
                 var header = new UploadHeader();
 
