@@ -93,11 +93,11 @@ namespace MideVioronics.TinyCLR.VisualStudio.ProjectSystem
 
             var dependency = new Dependency(assemblyName);
 
-            if (this.found.TryGetValue(assemblyKey, out var found))
+            if (this.found.TryGetValue(assemblyKey, out var existing))
             {
-                if (found.Name.Version == assemblyName.Version)
+                if (existing.Name.Version == assemblyName.Version)
                 {
-                    return found;
+                    return existing;
                 }
             }
             else
@@ -114,7 +114,7 @@ namespace MideVioronics.TinyCLR.VisualStudio.ProjectSystem
                 try
                 {
                     dependency.Path = assemblyFile;
-                    dependency.ManifestResourceStreams.Add(this.assemblyLoader.GetResouces(assemblyFile));
+                    dependency.ManifestResourceStreams.Add(this.assemblyLoader.GetResources(assemblyFile));
 
                     if (!isSatellite)
                     {
@@ -134,7 +134,7 @@ namespace MideVioronics.TinyCLR.VisualStudio.ProjectSystem
                 }
                 catch
                 {
-                    // Ignore the exceptions
+                    // The assembly is kept, with the failure recorded as its error.
                     dependency.Errors.Add($"The assembly '{assemblyName}' cannot be loaded.");
                 }
             }
@@ -245,7 +245,7 @@ namespace MideVioronics.TinyCLR.VisualStudio.ProjectSystem
                 return this.IsFile(path) ? this.Get(path).GetReferencedAssemblies() : new AssemblyName[0];
             }
 
-            public IDictionary<string, byte[]> GetResouces(string path)
+            public IDictionary<string, byte[]> GetResources(string path)
             {
                 return this.IsFile(path) ? this.Get(path).GetManifestResources() : new Dictionary<string, byte[]>();
             }
@@ -331,21 +331,21 @@ namespace MideVioronics.TinyCLR.VisualStudio.ProjectSystem
 
                 resourceAssemblies.Add(root.Satellites);
 
-                var resourceEntryPoints = resourceAssemblies.ToDictionary(r => r.Path, r => r.ManifestResourceStreams);
+                var resourcesByAssembly = resourceAssemblies.ToDictionary(r => r.Path, r => r.ManifestResourceStreams);
 
-                if (resourceEntryPoints.Any())
+                if (resourcesByAssembly.Any())
                 {
                     var resourceConverter = new ProcessResourceFiles();
 
-                    foreach (var ra in resourceEntryPoints)
+                    foreach (var assembly in resourcesByAssembly)
                     {
-                        var resxLastUpdate = File.GetLastWriteTimeUtc(ra.Key);
+                        var assemblyLastUpdate = File.GetLastWriteTimeUtc(assembly.Key);
 
-                        foreach (var resources in ra.Value)
+                        foreach (var resources in assembly.Value)
                         {
                             var target = Path.Combine(outputFolder, Path.ChangeExtension(resources.Key, ".tinyresources"));
 
-                            if (!File.Exists(target) || resxLastUpdate > File.GetLastWriteTimeUtc(target))
+                            if (!File.Exists(target) || assemblyLastUpdate > File.GetLastWriteTimeUtc(target))
                             {
                                 resourceConverter.Run(resources.Value, target);
                             }
@@ -365,11 +365,11 @@ namespace MideVioronics.TinyCLR.VisualStudio.ProjectSystem
 
                 using (var process = System.Diagnostics.Process.Start(processInfo))
                 {
-                    var output2 = process.StandardOutput.ReadToEnd().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+                    var outputLines = process.StandardOutput.ReadToEnd().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
 
-                    errors.AddRange(output2);
+                    errors.AddRange(outputLines);
 
-                    if (output2.Any(s => s.Contains("error")))
+                    if (outputLines.Any(s => s.Contains("error")))
                     {
                         return;
                     }
