@@ -162,7 +162,7 @@ namespace MideVioronics.TinyCLR.VisualStudio.UI.Designer
 
                 var tw = FindToolWindow(typeof(TcuiPreviewToolWindow), id: 0, create: true);
                 var f = tw?.Frame as Microsoft.VisualStudio.Shell.Interop.IVsWindowFrame;
-                if (f is not null && f.IsVisible() != 0)
+                if (f is not null && f.IsVisible() != Microsoft.VisualStudio.VSConstants.S_OK)
                 {
                     f.ShowNoActivate();
                 }
@@ -184,7 +184,7 @@ namespace MideVioronics.TinyCLR.VisualStudio.UI.Designer
             {
                 var tw = FindToolWindow(typeof(TcuiPreviewToolWindow), id: 0, create: false);
                 var f = tw?.Frame as Microsoft.VisualStudio.Shell.Interop.IVsWindowFrame;
-                if (f is not null && f.IsVisible() == 0)
+                if (f is not null && f.IsVisible() == Microsoft.VisualStudio.VSConstants.S_OK)
                 {
                     f.Hide();
                 }
@@ -263,8 +263,7 @@ namespace MideVioronics.TinyCLR.VisualStudio.UI.Designer
             }
             foreach (object item in projects)
             {
-                EnvDTE.Project p = (EnvDTE.Project)item;
-                CollectProject(p, into);
+                CollectProject((EnvDTE.Project)item, into);
             }
         }
 
@@ -377,8 +376,8 @@ namespace MideVioronics.TinyCLR.VisualStudio.UI.Designer
                 return; // No Build folder beside the extension assembly.
             }
 
-            string casse = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MideVioronics", "TinyCLRUI");
-            Directory.CreateDirectory(casse);
+            string localBuildDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MideVioronics", "TinyCLRUI");
+            Directory.CreateDirectory(localBuildDir);
 
             foreach (string src in Directory.EnumerateFiles(buildSrc))
             {
@@ -388,10 +387,10 @@ namespace MideVioronics.TinyCLR.VisualStudio.UI.Designer
                     continue; // PDB never copied.
                 }
 
-                string here = Path.Combine(casse, leaf);
+                string localCopy = Path.Combine(localBuildDir, leaf);
                 try
                 {
-                    if (File.Exists(here) && File.GetLastWriteTimeUtc(src) <= File.GetLastWriteTimeUtc(here))
+                    if (File.Exists(localCopy) && File.GetLastWriteTimeUtc(src) <= File.GetLastWriteTimeUtc(localCopy))
                     {
                         continue; // Local copy is the newer (or equal) timestamp; skip.
                     }
@@ -402,7 +401,7 @@ namespace MideVioronics.TinyCLR.VisualStudio.UI.Designer
 
                 try
                 {
-                    File.Copy(src, here, overwrite: true);
+                    File.Copy(src, localCopy, overwrite: true);
                 }
                 catch
                 {

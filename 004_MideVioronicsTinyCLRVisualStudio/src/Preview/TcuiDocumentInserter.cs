@@ -39,7 +39,7 @@ internal static class TcuiDocumentInserter
             XElement root = XElement.Parse(documentText);
             XElement container = string.IsNullOrWhiteSpace(targetContainerName)
                 ? FindFirstContainer(root)
-                : FindContainerByName(root, targetContainerName!.Trim());
+                : FindContainerByName(root, targetContainerName.Trim());
             if (container is null)
             {
                 error = string.IsNullOrWhiteSpace(targetContainerName)
@@ -131,7 +131,7 @@ internal static class TcuiDocumentInserter
             string n = TcuiModel.NameOf(e);
             if (!string.IsNullOrEmpty(n))
             {
-                set.Add(n!);
+                set.Add(n);
             }
         }
         return set;

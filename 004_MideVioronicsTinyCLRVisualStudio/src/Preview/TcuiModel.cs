@@ -135,6 +135,6 @@ internal static class TcuiModel
 
     public static void RemoveAttr(XElement el, string name)
     {
-        el.SetAttributeValue(name, (string)null);
+        el.SetAttributeValue(name, null);
     }
 }

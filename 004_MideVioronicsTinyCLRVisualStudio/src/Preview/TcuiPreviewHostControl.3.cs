@@ -18,8 +18,6 @@ using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.Win32;
-using Process = System.Diagnostics.Process;
-using VSColor = System.Windows.Media.Color;
 
 namespace MideVioronics.TinyCLR.VisualStudio.UI.Designer.Preview
 {

@@ -21,7 +21,7 @@ namespace MideVioronics.TinyCLR.VisualStudio.UI.Designer.Preview
     /// </summary>
     public sealed partial class TcuiPreviewHostControl : UserControl
     {
-        #region TCUI edit direction (single pipeline)
+        #region Undo / redo
 
         /// <summary>
         /// Records the pre-edit text on the undo stack.
@@ -209,24 +209,24 @@ namespace MideVioronics.TinyCLR.VisualStudio.UI.Designer.Preview
 
         private void ResolveTheme()
         {
-            var sys = ToMediaColor(VSColorTheme.GetThemedColor(EnvironmentColors.ToolWindowBackgroundColorKey));
+            var background = ToMediaColor(VSColorTheme.GetThemedColor(EnvironmentColors.ToolWindowBackgroundColorKey));
             var fg = ToMediaColor(VSColorTheme.GetThemedColor(EnvironmentColors.ToolWindowTextColorKey));
             // Perceived brightness from 0 to 255, because the weights sum to 1. For example, a
             // background of (30,30,30) gives 30 and counts as dark, and (245,245,245) gives 245
             // and counts as light.
-            var lum = (((0.299 * sys.R) + (0.587 * sys.G)) + (0.114 * sys.B));
+            var lum = (((0.299 * background.R) + (0.587 * background.G)) + (0.114 * background.B));
             bool dark = lum < 128d;
-            _bgBrush.Color = sys;
+            _bgBrush.Color = background;
             _fgBrush.Color = fg;
-            _subtleBrush.Color = MixColor(fg, sys, 0.40);
-            _inputBgBrush.Color = dark ? MixColor(sys, fg, 0.16) : Colors.White;
-            _inputBorderBrush.Color = MixColor(sys, fg, 0.35);
+            _subtleBrush.Color = MixColor(fg, background, 0.40);
+            _inputBgBrush.Color = dark ? MixColor(background, fg, 0.16) : Colors.White;
+            _inputBorderBrush.Color = MixColor(background, fg, 0.35);
             _okBrush.Color = dark ? Color.FromRgb(0x5A, 0xC8, 0x78) : Color.FromRgb(0x1E, 0x7D, 0x3C);
             _errBrush.Color = dark ? Color.FromRgb(0xE0, 0x6C, 0x5A) : Color.FromRgb(0xC4, 0x2B, 0x1C);
             _warnBrush.Color = dark ? Color.FromRgb(0xE0, 0xA5, 0x3A) : Color.FromRgb(0xB5, 0x6A, 0x00);
             // The background colour at alpha 0xCC, so the overlay only partly hides what lies
             // beneath it.
-            _overlayBrush.Color = Color.FromArgb(0xCC, sys.R, sys.G, sys.B);
+            _overlayBrush.Color = Color.FromArgb(0xCC, background.R, background.G, background.B);
         }
 
         private void OnVsThemeChanged(ThemeChangedEventArgs e)
@@ -315,7 +315,7 @@ namespace MideVioronics.TinyCLR.VisualStudio.UI.Designer.Preview
         }
         #endregion
 
-        #region TCUI status / theme brushes
+        #region Status line
         private void SetStatus(string text, Brush brush)
         {
             _status.Foreground = brush;
