@@ -137,15 +137,15 @@ namespace MideVioronics.TinyCLR.Config
             var ports = connectionManager.GetPorts();
             if (parser.HasAny("json"))
             {
-                var sb = new JsonWriter().BeginArray();
+                var json = new JsonWriter().BeginArray();
                 for (int i = 0; i < ports.Count; i++)
                 {
-                    if (i > 0) sb.Comma();
-                    sb.BeginObject()
+                    if (i > 0) json.Comma();
+                    json.BeginObject()
                       .KeyValue("name", ports[i])
                       .EndObject();
                 }
-                Console.WriteLine(sb.EndArray().ToString());
+                Console.WriteLine(json.EndArray().ToString());
                 return ports.Count == 0 ? (int)ExitCode.Connection : (int)ExitCode.Success;
             }
 
@@ -341,10 +341,10 @@ namespace MideVioronics.TinyCLR.Config
                     {
                         if (i > 0) json.Comma();
                         json.BeginObject()
-                            .KeyValue("index", (long)(i + 1)).Comma()
+                            .KeyValue("index", i + 1).Comma()
                             .KeyValue("address", "0x" + map[i].Address.ToString("X8")).Comma()
                             .KeyValue("sectorSize", "0x" + map[i].SectorSize.ToString("X8")).Comma()
-                            .KeyValue("sectorCount", (long)map[i].SectorCount).Comma()
+                            .KeyValue("sectorCount", map[i].SectorCount).Comma()
                             .KeyValue("secured", map[i].IsSecured)
                             .EndObject();
                     }
@@ -465,12 +465,12 @@ namespace MideVioronics.TinyCLR.Config
             {
                 if (connection == null) return (int)ExitCode.Connection;
 
-                var headerKey = ConfigHelpers.ToKey32(key);
+                var applicationKey = ConfigHelpers.ToKey32(key);
                 var appBuffer = connection.AuthenticateApplication(
                     filePath,
                     LegacyApplicationSignature,
                     ConfigHelpers.AppUploadHeaderKey,
-                    headerKey,
+                    applicationKey,
                     out uint appVersion);
 
                 if (appBuffer == null)
@@ -656,12 +656,12 @@ namespace MideVioronics.TinyCLR.Config
                 if (parser.HasAny("json"))
                 {
                     Console.WriteLine(new JsonWriter().BeginObject()
-                        .KeyValue("year", (long)(int)dt.Year).Comma()
-                        .KeyValue("month", (long)(int)dt.Month).Comma()
-                        .KeyValue("day", (long)(int)dt.Day).Comma()
-                        .KeyValue("hour", (long)(int)dt.Hour).Comma()
-                        .KeyValue("minute", (long)(int)dt.Minute).Comma()
-                        .KeyValue("second", (long)(int)dt.Second).Comma()
+                        .KeyValue("year", dt.Year).Comma()
+                        .KeyValue("month", dt.Month).Comma()
+                        .KeyValue("day", dt.Day).Comma()
+                        .KeyValue("hour", dt.Hour).Comma()
+                        .KeyValue("minute", dt.Minute).Comma()
+                        .KeyValue("second", dt.Second).Comma()
                         .KeyValue("iso", dt.ToString())
                         .EndObject().ToString());
                 }
@@ -785,8 +785,8 @@ namespace MideVioronics.TinyCLR.Config
             {
                 var json = new JsonWriter().BeginObject()
                     .KeyValue("file", filePath).Comma()
-                    .KeyValue("fileSize", (long)file.Length).Comma()
-                    .KeyValue("bodySize", (long)bodySize).Comma()
+                    .KeyValue("fileSize", file.Length).Comma()
+                    .KeyValue("bodySize", bodySize).Comma()
                     .KeyValue("magicValid", magicValid).Comma()
                     .KeyValue("magicNumber", "0x" + header.MagicNumber.ToString("X8")).Comma()
                     .KeyValue("version", ConfigHelpers.IntegerToVersion(header.Version)).Comma()

@@ -107,9 +107,7 @@ namespace MideVioronics.TinyCLR.Config
         /// </summary>
         public static Version IntegerToVersion(uint v)
         {
-            Version version = new Version((int)(v >> 24) & 0xFF, (int)(v >> 16 & 0xFF), (int)(v >> 8 & 0xFF), (int)(v & 0xFF));
-
-            return version;
+            return new Version((int)(v >> 24) & 0xFF, (int)(v >> 16 & 0xFF), (int)(v >> 8 & 0xFF), (int)(v & 0xFF));
         }
 
         public static uint VersionStringToInteger(string s)

@@ -165,14 +165,14 @@ namespace MideVioronics.TinyCLR.Config
         bool bEraseAllStarted;
         private void EraseAllUpdateThread()
         {
-            var per = 15;
+            var percent = 15;
             while (bEraseAllStarted)
             {
-                this.OnProgress(per, 100, "");
+                this.OnProgress(percent, 100, "");
                 Thread.Sleep(1000);
-                per += 6;
-                if (per > 100)
-                    per = 100;
+                percent += 6;
+                if (percent > 100)
+                    percent = 100;
             }
         }
 
@@ -301,11 +301,11 @@ namespace MideVioronics.TinyCLR.Config
                 {
                     var app = new MFApplicationDeployment(firmwarePort);
                     var data = app.CreateDeploymentData();
-                    var hexData = data.BinaryData;
-                    var buffer = new byte[(hexData.Length + 1023) / 1024 * 1024 + 1024];
+                    var binaryData = data.BinaryData;
+                    var buffer = new byte[(binaryData.Length + 1023) / 1024 * 1024 + 1024];
                     new Random().NextBytes(buffer);
 
-                    Array.Copy(hexData, 0, buffer, UploadHeader.TotalSize, hexData.Length);
+                    Array.Copy(binaryData, 0, buffer, UploadHeader.TotalSize, binaryData.Length);
 
                     var uploadXtea = new Xtea(uploadKey);
                     var appXtea = new Xtea(applicationKey);

@@ -279,14 +279,14 @@ namespace MideVioronics.TinyCLR.Config
             random.NextBytes(tca);
             Array.Copy(raw, 0L, tca, UploadHeader.TotalSize, raw.Length);
 
-            var xteaGlobal = new Xtea(ConfigHelpers.AppUploadHeaderKey);
-            var xteaApp = new Xtea(appKey);
+            var uploadXtea = new Xtea(ConfigHelpers.AppUploadHeaderKey);
+            var appXtea = new Xtea(appKey);
 
             // The CRC covers everything after the header and is computed before encryption.
             var crc = Crc.CalculuateCrc16(tca, (int)UploadHeader.TotalSize,
                 tca.Length - (int)UploadHeader.TotalSize);
 
-            xteaApp.Encrypt(tca, (int)UploadHeader.TotalSize, tca.Length - (int)UploadHeader.TotalSize);
+            appXtea.Encrypt(tca, (int)UploadHeader.TotalSize, tca.Length - (int)UploadHeader.TotalSize);
 
             var tcaHeader = new UploadHeader
             {
@@ -302,7 +302,7 @@ namespace MideVioronics.TinyCLR.Config
                 tcaHeader.Serialize(writer);
             }
 
-            xteaGlobal.Encrypt(tca, 0, (int)UploadHeader.TotalSize);
+            uploadXtea.Encrypt(tca, 0, (int)UploadHeader.TotalSize);
 
             File.WriteAllBytes(outTcaPath, tca);
             File.WriteAllBytes(outBinPath, raw);
